@@ -1,0 +1,5 @@
+namespace ElmeNex.Neuron.Internal {
+	public class GGNeuronServerData {
+		public int numPayments;
+	}
+}
