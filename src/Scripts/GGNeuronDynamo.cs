@@ -84,6 +84,7 @@ namespace ElmeNex.Neuron.Internal {
 
 					string aIds = s;
 					if( string.IsNullOrEmpty(s) || !OptimizedEndsWithAux(s,"}]") ) {
+						mustUpdate = true;
 						aIds = "[" + JsonUtility.ToJson(apd) + "]";
 					} else if( !s.Contains(apd.id) ) {
 						mustUpdate = true;
