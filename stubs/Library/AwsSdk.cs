@@ -146,11 +146,9 @@ namespace Amazon.CognitoIdentity {
 		private string identityId;
 
 		public string IdentityPoolId { get; private set; }
-		public RegionEndpoint Region { get; private set; }
 
 		public CognitoAWSCredentials (string identityPoolId, RegionEndpoint region) {
 			IdentityPoolId = identityPoolId;
-			Region = region;
 		}
 
 		// Unauthenticated identities are not issued by this stand-in.
@@ -194,12 +192,11 @@ namespace Amazon.CognitoIdentity {
 }
 
 namespace Amazon.DynamoDBv2 {
+	// The store does not check the credentials that a real client signs its requests with.
 	public class AmazonDynamoDBClient {
-		public AWSCredentials Credentials { get; private set; }
 		public RegionEndpoint Region { get; private set; }
 
 		public AmazonDynamoDBClient (AWSCredentials credentials, RegionEndpoint region) {
-			Credentials = credentials;
 			Region = region;
 		}
 	}

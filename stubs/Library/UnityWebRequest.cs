@@ -11,11 +11,12 @@ namespace UnityEngine.Networking {
 		private static readonly HttpClient client = new HttpClient ();
 		private readonly Dictionary<string, string> headers = new Dictionary<string, string> ();
 
-		public string url { get; private set; }
-		public string method { get; private set; }
+		private readonly string url;
+		private readonly string method;
+		private long responseCode;
+
 		public UploadHandlerRaw uploadHandler { get; set; }
 		public DownloadHandlerBuffer downloadHandler { get; set; }
-		public long responseCode { get; private set; }
 		public string error { get; private set; }
 		public bool isNetworkError { get; private set; }
 		public bool isHttpError { get { return responseCode >= 400; } }
