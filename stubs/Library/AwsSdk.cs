@@ -129,13 +129,11 @@ namespace Amazon.CognitoIdentity {
 			public string IdentityId { get; private set; }
 			public string LoginProvider { get; private set; }
 			public string LoginToken { get; private set; }
-			public bool FromCache { get; private set; }
 
 			public IdentityState (string identityId, string provider, string token, bool fromCache) {
 				IdentityId = identityId;
 				LoginProvider = provider;
 				LoginToken = token;
-				FromCache = fromCache;
 			}
 
 			public IdentityState (string identityId, bool fromCache) : this (identityId, null, null, fromCache) {
@@ -261,9 +259,6 @@ namespace Amazon.DynamoDBv2.DataModel {
 		}
 
 		private string ItemKey (Type type, DynamoDBOperationConfig operationConfig, object hashKey) {
-			if (hashKey == null) {
-				throw new ArgumentException ("The item has no hash key");
-			}
 			string table = operationConfig != null && !string.IsNullOrEmpty (operationConfig.OverrideTableName) ? operationConfig.OverrideTableName : type.GetCustomAttribute<DynamoDBTableAttribute> ().TableName;
 			return client.Region.SystemName + "/" + table + "/" + hashKey;
 		}

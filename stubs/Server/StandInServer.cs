@@ -33,7 +33,7 @@ public static class StandInServer {
 	private static void Answer (HttpListenerContext context) {
 		string path = context.Request.Url.AbsolutePath;
 		string action = path.Substring (path.LastIndexOf ('/') + 1);
-		int status = 200;
+		int status;
 		string body;
 		if (context.Request.HttpMethod == "POST" && (action == "login" || action == "signup")) {
 			string username = JsonSerializer.Deserialize<Dictionary<string, string>> (new StreamReader (context.Request.InputStream).ReadToEnd ())["username"];
