@@ -26,13 +26,18 @@ namespace ElmeNex.Neuron.Tests {
 		private GGNeuron neuron;
 
 		static NeuronTests () {
+			int port = FreePort ();
+			StandInServer.Start (port);
+			Environment.SetEnvironmentVariable ("UNITY_HOSTS", "s3-eu-west-1.amazonaws.com=127.0.0.1:" + port + " login.example=127.0.0.1:" + port);
+			loginServiceUrl = "http://127.0.0.1:" + port + "/dev/players/";
+		}
+
+		private static int FreePort () {
 			TcpListener probe = new TcpListener (IPAddress.Loopback, 0);
 			probe.Start ();
 			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop ();
-			StandInServer.Start (port);
-			Environment.SetEnvironmentVariable ("UNITY_HOSTS", "s3-eu-west-1.amazonaws.com=127.0.0.1:" + port + " login.example=127.0.0.1:" + port);
-			loginServiceUrl = "http://127.0.0.1:" + port + "/dev/players/";
+			return port;
 		}
 
 		public void Dispose () {
@@ -102,6 +107,7 @@ namespace ElmeNex.Neuron.Tests {
 				new[] { state.idfaRetrieved, state.neuronConfigDataRetrieved, state.identityAndCredentialsRetrieved });
 			Assert.Equal (FAKE_IDFA, Record (FAKE_IDFA).idfa);
 			Assert.Contains ("{\"platform\":1,\"id\":\"ga-1\"}", Record (FAKE_IDFA).analyticsIDsJson);
+			Start ();
 		}
 
 		[Fact]
@@ -138,11 +144,36 @@ namespace ElmeNex.Neuron.Tests {
 			Assert.Equal (GGNeuronEnvironment.pro, neuron.GetNeuronEnvironment ());
 			Assert.Equal (AsyncOperationState.ERROR, neuron.currentState.neuronConfigDataRetrieved);
 			Assert.False (neuron.IsNeuronAvailable ());
+			Start (GGNeuronEnvironment.dev);
+			Assert.True (neuron.IsNeuronAvailable ());
 
 			Object.DestroyImmediate (neuron.gameObject);
 			neuron = new GameObject ("Neuron").AddComponent<GGNeuron> ();
 			Start (GGNeuronEnvironment.dev);
 			Assert.False (neuron.IsNeuronAvailable ());
+		}
+
+		[Fact]
+		public void StartFailsWhenTheLoginServiceAnswersWithAnErrorPage () {
+			string gatewayUrl = "http://127.0.0.1:" + FreePort () + "/players/";
+			HttpListener gateway = new HttpListener ();
+			gateway.Prefixes.Add (gatewayUrl);
+			gateway.Start ();
+			Task.Run (() => {
+				while (true) {
+					HttpListenerContext context = gateway.GetContext ();
+					context.Response.StatusCode = 502;
+					context.Response.Close (System.Text.Encoding.UTF8.GetBytes ("<html><body>502 Bad Gateway</body></html>"), false);
+				}
+			});
+			try {
+				NewNeuron (true, "{\"_loginServiceUrl\": \"" + gatewayUrl + "\"}");
+				Start ();
+				Assert.False (neuron.IsNeuronAvailable ());
+				Assert.Equal (AsyncOperationState.ERROR, neuron.currentState.identityAndCredentialsRetrieved);
+			} finally {
+				gateway.Close ();
+			}
 		}
 
 		[Fact]
@@ -193,7 +224,12 @@ namespace ElmeNex.Neuron.Tests {
 			Assert.Equal (0, neuron.GetNumPayments ());
 			Assert.False (Engine.RunUntilCallback<bool> (neuron.IsPayerAsync));
 			Assert.Equal (0, Engine.RunUntilCallback<int> (neuron.GetNumPaymentsAsync));
-			Start ();
+			bool started = false;
+			neuron.Initialize (AnalyticsPlatform.DeltaDNA, "dd-1", () => started = true);
+			Assert.True (Engine.RunUntil (neuron.IsNeuronAvailable, 10));
+			Assert.False (neuron.IsPayer ());
+			Assert.Equal (0, neuron.GetNumPayments ());
+			Assert.True (Engine.RunUntil (() => started, 10));
 			Assert.False (neuron.IsPayer ());
 
 			Seed (FAKE_IDFA, "neuron-payer");

@@ -43,7 +43,7 @@ namespace ElmeNex.Neuron.Internal {
 		private GGNeuronCredentials _credentials;
 		private string _idfa;
 		private GGNeuronPlayerData _cachedPlayerData;
-		private GGNeuronServerData _cachedServerData;
+		private GGNeuronServerData _cachedServerData = new GGNeuronServerData();
 		private DateTime timeDataCached;
 
 		public void Initialize( GGNeuronCredentials credentials, GGNeuronConfigData neuronConfigData, string idfa ) {

@@ -63,6 +63,10 @@ public class GGNeuronIdfa : MonoBehaviour {
 		{
 			this.requestIdfaAsync();
 		}
+		else if(this.currentState != IdfaManagerState.RETRIEVING_IDFA)
+		{
+			OnInitializationFinished();
+		}
 	}
 
 	/// <summary>

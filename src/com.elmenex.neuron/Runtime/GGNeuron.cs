@@ -97,6 +97,7 @@ namespace ElmeNex.Neuron
 			}
 
 			if (IsNeuronAvailable ()) {
+				_neuronInitializationFinishedCallback = OnNeuronInitializationFinished;
 				RaiseOnInitializationFinished ();
 			}else{	
 				if(!_currentState.initializing){

@@ -152,7 +152,11 @@ namespace ElmeNex.Neuron.Internal
 			if (!string.IsNullOrEmpty (reqErrorMessage) && postType == PostType.login && reqErrorMessage.Contains (userNotRegisteredResponsePattern)) {
 				GGMainThreadDispatcher.ExecuteCoroutineOnMainThread(PostLoginProviderRequest (PostType.signup, callback));
 			} else if (!string.IsNullOrEmpty (reqErrorMessage) && !reqErrorMessage.Contains (userNotRegisteredResponsePattern)) {
-				PostResponseData postResponseData = JsonMapper.ToObject<PostResponseData> (req.downloadHandler.text);
+				PostResponseData postResponseData = null;
+				try {
+					postResponseData = JsonMapper.ToObject<PostResponseData> (req.downloadHandler.text);
+				} catch (JsonException) {
+				}
 				if (callback != null) {
 					callback.Invoke (postResponseData);
 				}
