@@ -38,23 +38,23 @@ namespace ElmeNex.Neuron {
 	}
 
 	public enum AWSRegionEnum {
-		USEast1 = (0),
-		CACentral1 = (1),
-		CNNorthWest1 = (2),
-		CNNorth1 = (3),
-		USGovCloudWest1 = (4),
-		SAEast1 = (5),
-		APSoutheast1 = (6),
-		APSouth1 = (7),
-		APNortheast2 = (8),
-		APSoutheast2 = (9),
-		EUCentral1 = (10),
-		EUWest3 = (11),
-		EUWest2 = (12),
-		EUWest1 = (13),
-		USWest2 = (14),
-		USWest1 = (15),
-		USEast2 = (16),
-		APNortheast1 = (17)
+		USEast1 = 0,
+		CACentral1 = 1,
+		CNNorthWest1 = 2,
+		CNNorth1 = 3,
+		USGovCloudWest1 = 4,
+		SAEast1 = 5,
+		APSoutheast1 = 6,
+		APSouth1 = 7,
+		APNortheast2 = 8,
+		APSoutheast2 = 9,
+		EUCentral1 = 10,
+		EUWest3 = 11,
+		EUWest2 = 12,
+		EUWest1 = 13,
+		USWest2 = 14,
+		USWest1 = 15,
+		USEast2 = 16,
+		APNortheast1 = 17
 	}
 }
