@@ -48,9 +48,7 @@ public class GGNeuronIdfa : MonoBehaviour {
 
 		if( Application.isEditor == true) {
 
-			string fakeIdfa = @"FAKE_IDFA_" + SystemInfo.deviceUniqueIdentifier;
-
-			this.cachedIdfa = String.Format( "{0}",fakeIdfa );
+			this.cachedIdfa = "FAKE_IDFA_" + SystemInfo.deviceUniqueIdentifier;
 
 			this.currentState = IdfaManagerState.IDFA_OK;
 
@@ -125,9 +123,7 @@ public class GGNeuronIdfa : MonoBehaviour {
 			}
 			else {
 
-				string fakeIdfa = @"FAKE_IDFA_" + SystemInfo.deviceUniqueIdentifier;
-
-				this.cachedIdfa = String.Format( "{0}",fakeIdfa );
+				this.cachedIdfa = "FAKE_IDFA_" + SystemInfo.deviceUniqueIdentifier;
 
 				this.currentState = IdfaManagerState.IDFA_FAKE;
 			}			
